@@ -20,6 +20,14 @@ namespace SjoelIt
 			this.mRadius = radius;
 		}
 
+		public bool		TestCircleCollision( Vector2 center, float radius, out Vector2 position )
+		{
+			// Contact point: from the other center, one radius toward this circle's center.
+			Vector2		toCenter = mCenter - center;
+			position = center + toCenter * (radius / toCenter.Length());
+			return toCenter.LengthSq() < (mRadius + radius) * (mRadius + radius);
+		}
+
 		public bool		TestCircleCollision( Vector2 center, float radius )
 		{
 			Vector2		position;
@@ -387,6 +395,29 @@ namespace SjoelIt
 	{
 		public Vector2		mFrom;
 		public Vector2		mTo;
+
+		// ------------------------------------------------------------------------
+
+		public LineSegment2D( Vector2 from, Vector2 to )
+		{
+			this.mFrom = from;
+			this.mTo = to;
+		}
+
+		public LineSegment2D( float fromX, float fromY, float toX, float toY )
+			: this( new Vector2( fromX, fromY ), new Vector2( toX, toY ) )
+		{
+		}
+
+		public bool TestCircleCollision( Vector2 center, float radius_sq, out Vector2 position )
+		{
+			// Nearest point of the segment: the projection of center onto the line, clamped to
+			// the ends.
+			Vector2		lineDiff = mTo - mFrom;
+			float		t = Math.Max( 0.0f, Math.Min( 1.0f, Vector2.Dot( center - mFrom, lineDiff ) / lineDiff.LengthSq() ) );
+			position = mFrom + t * lineDiff;
+			return (center - position).LengthSq() < radius_sq;
+		}
 
 		// ------------------------------------------------------------------------
 

@@ -275,6 +275,7 @@ namespace SjoelIt
 			DXDSound.Listener3DOrientation lo = mListener.Orientation;
 			lo.Front = cWorldCameraTarget - cWorldCameraPosition;
 			lo.Top = cWorldCameraUp;
+			mListener.Orientation = lo;
 		}
 
 		///
@@ -389,6 +390,42 @@ namespace SjoelIt
 			return true;
 		}
 
+		private void OnMouseDown(object sender, MouseEventArgs args)
+		{
+			if (mCurrentTurn > 3)
+			{
+				// After game over any press starts a new game
+				RestartGame();
+			}
+			else if (mRemainingDisks > 0 && !mIsPickingUp && !mIsThrowing && cPickUpArea.Contains(MouseToWorldPosition(args, 0.0f)))
+			{
+				// Pick up a disk from the stack and hold it above the table
+				mIsPickingUp = true;
+				DX.Vector2 position = MouseToWorldPosition(args, cPickupY);
+				mPickUpPosition = new DX.Vector3(position.X, cPickupY, position.Y);
+			}
+		}
+
+		private void OnMouseMove(object sender, MouseEventArgs args)
+		{
+			if (mIsPickingUp)
+			{
+				DX.Vector2 position = MouseToWorldPosition(args, cPickupY);
+				mPickUpPosition = new DX.Vector3(position.X, cPickupY, position.Y);
+
+				// The disk is put down once the table point under the mouse is a valid throw sample
+				if (UpdateThrowState(MouseToWorldPosition(args, 0.0f)))
+				{
+					mIsPickingUp = false;
+					mIsThrowing = true;
+				}
+			}
+			else if (mIsThrowing)
+			{
+				UpdateThrowState(MouseToWorldPosition(args, 0.0f));
+			}
+		}
+
 		private void OnMouseUp(object sender, MouseEventArgs args)
 		{
 			if (mIsPickingUp)
@@ -456,6 +493,69 @@ namespace SjoelIt
 				disk.Dispose();
 			}
 			mDisks.Clear();
+		}
+
+		/// <summary>
+		/// End the turn once all its disks are thrown and lie still: disks outside the score areas
+		/// go back onto the stack, or onto the foul stack when they left the play area
+		/// </summary>
+		private void UpdateGameLogic()
+		{
+			if (mCurrentTurn > 3 || mRemainingDisks > 0 || mIsPickingUp || mIsThrowing)
+				return;
+
+			foreach (Disk disk in mDisks)
+			{
+				if (disk.IsMoving)
+					return;
+			}
+
+			for (int i = mDisks.Count - 1; i >= 0; i--)
+			{
+				Disk disk = (Disk)mDisks[i];
+				if (GetScoreArea(disk.Position) >= 0)
+					continue;
+
+				if (cPlayArea.Contains(disk.Position))
+					mRemainingDisks++;
+				else
+					mFoulDisks++;
+				disk.Dispose();
+				mDisks.RemoveAt(i);
+			}
+			mCurrentTurn++;
+		}
+
+		/// <summary>
+		/// Index of the first score area that holds the position, or -1
+		/// </summary>
+		private static int GetScoreArea(DX.Vector2 position)
+		{
+			return Array.FindIndex(cScoreArea, area => area.Contains(position));
+		}
+
+		/// <summary>
+		/// Count the disks in the gates worth 1, 2, 3 and 4 points, and score them: each full set of
+		/// one disk in every gate is 20 points, every other disk its own worth
+		/// </summary>
+		private void CalculateScore(out int[] diskCount, out int score)
+		{
+			diskCount = new int[4];
+			foreach (Disk disk in mDisks)
+			{
+				int area = GetScoreArea(disk.Position);
+				// Table x grows to the left on screen, so area 0 is the rightmost gate: areas 0, 1,
+				// 2, 3 are worth 1, 4, 3, 2, and the areas beyond repeat that order.
+				if (area >= 0)
+					diskCount[(8 - area) % 4]++;
+			}
+
+			int sets = Math.Min(Math.Min(diskCount[0], diskCount[1]), Math.Min(diskCount[2], diskCount[3]));
+			score = 20 * sets;
+			for (int k = 0; k < 4; k++)
+			{
+				score += (diskCount[k] - sets) * (k + 1);
+			}
 		}
 
 		/// <summary>
