@@ -51,14 +51,6 @@ namespace SjoelIt.Tests
 
 		private void Mouse(string handler, float x, float y) { Call(handler, null, Mouse(x, y)); }
 
-		private int[] Score(out int score)
-		{
-			object[] args = new object[2];
-			typeof(MainForm).GetMethod("CalculateScore", cAll).Invoke(mForm, args);
-			score = (int)args[1];
-			return (int[])args[0];
-		}
-
 		[Fact]
 		public void StartsAtTurnOneWithAFullStackAndPaints()
 		{
@@ -114,35 +106,21 @@ namespace SjoelIt.Tests
 			Assert.Empty(Disks);
 		}
 
-		[Fact]
-		public void ScoreCountsFullSetsAsTwentyAndTheRestByTheirGate()
+		[Theory]
+		// One disk in each of areas 0 to 3, and one more in area 3: one full set
+		[InlineData(new[] { 1.4f, 2.3f, 3.2f, 4.2f, 4.3f }, new[] { 1, 2, 1, 1 }, 22)]
+		// Areas 1, 4, 5 and 6, worth 4, 1, 4 and 3: no full set
+		[InlineData(new[] { 2.3f, 5.1f, 6.0f, 6.8f }, new[] { 1, 0, 1, 2 }, 12)]
+		// On the line between areas 0 and 1: the first counts
+		[InlineData(new[] { 1.860f }, new[] { 1, 0, 0, 0 }, 1)]
+		public void ScoreCountsFullSetsAsTwentyAndEveryOtherDiskByItsGate(float[] xs, int[] counts, int expected)
 		{
-			// One disk in each of areas 0 to 3, and one more in area 3.
-			foreach (float x in new[] { 1.4f, 2.3f, 3.2f, 4.2f, 4.3f })
+			foreach (float x in xs)
 				AddDisk(x, 1.0f);
-			int score;
-			Assert.Equal(new[] { 1, 2, 1, 1 }, Score(out score));
-			Assert.Equal(22, score);
-		}
-
-		[Fact]
-		public void ScoreWithoutAFullSetCountsEachDiskAndTheAreasBeyondGoOnInOrder()
-		{
-			// Areas 1, 4, 5 and 6 are worth 4, 1, 4 and 3.
-			foreach (float x in new[] { 2.3f, 5.1f, 6.0f, 6.8f })
-				AddDisk(x, 1.0f);
-			int score;
-			Assert.Equal(new[] { 1, 0, 1, 2 }, Score(out score));
-			Assert.Equal(12, score);
-		}
-
-		[Fact]
-		public void DiskOnTheLineBetweenTwoAreasCountsInTheFirst()
-		{
-			AddDisk(1.860f, 1.0f);
-			int score;
-			Assert.Equal(new[] { 1, 0, 0, 0 }, Score(out score));
-			Assert.Equal(1, score);
+			object[] args = new object[2];
+			Call("CalculateScore", args);
+			Assert.Equal(counts, args[0]);
+			Assert.Equal(expected, args[1]);
 		}
 
 		[Fact]
