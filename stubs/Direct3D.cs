@@ -154,6 +154,7 @@ namespace Microsoft.DirectX.Direct3D
 	public class Font
 	{
 		private Device mDevice;
+		private System.Drawing.Font mFont;
 
 		public FontDescription Description { get; private set; }
 
@@ -161,15 +162,15 @@ namespace Microsoft.DirectX.Direct3D
 		{
 			mDevice = device;
 			Description = description;
+			mFont = new System.Drawing.Font(description.FaceName, description.Height, GraphicsUnit.Pixel);
 		}
 
 		public void DrawText(object sprite, string text, int x, int y, Color color)
 		{
 			using (Graphics g = Graphics.FromImage(mDevice.mFrame))
-			using (System.Drawing.Font font = new System.Drawing.Font(Description.FaceName, Description.Height, GraphicsUnit.Pixel))
 			using (Brush brush = new SolidBrush(color))
 			{
-				g.DrawString(text, font, brush, x, y);
+				g.DrawString(text, mFont, brush, x, y);
 			}
 		}
 	}
