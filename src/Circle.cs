@@ -500,7 +500,7 @@ namespace SjoelIt
 		{
 			float fraction = 1.0f;
 			Vector2 position;
-			return TestSweptCircleCollision( begin, delta, radius, ref fraction, out position );
+			return TestSweptCircleCollision( begin, delta, radius * radius, ref fraction, out position );
 		}
 
 		// ------------------------------------------------------------------------

@@ -306,6 +306,8 @@ namespace SjoelIt
 
 			// Draw stuff
 			mVDevice.Transform.World = DX.Matrix.Identity;
+			mVDevice.Lights[0].Diffuse = Color.White;
+			mVDevice.Lights[0].Update();
 			mWorldGeometry.Draw();
 			DrawDisks();
 			
@@ -639,7 +641,7 @@ namespace SjoelIt
 				}
 			}
 			// The light is a device state shared by every draw, so it must be set before each
-			// disk; the board is drawn before any disk changes it.
+			// disk; the board sets it back to white before it is drawn.
 			mVDevice.Lights[0].Diffuse = Color.FromArgb(255, shadowIntensity, shadowIntensity, shadowIntensity);
 			mVDevice.Lights[0].Update();
 
