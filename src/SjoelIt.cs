@@ -641,7 +641,7 @@ namespace SjoelIt
 				}
 			}
 			// The light is a device state shared by every draw, so it must be set before each
-			// disk; the board sets it back to white before it is drawn.
+			// disk; OnPaint sets it back to white before the board is drawn.
 			mVDevice.Lights[0].Diffuse = Color.FromArgb(255, shadowIntensity, shadowIntensity, shadowIntensity);
 			mVDevice.Lights[0].Update();
 
