@@ -74,10 +74,10 @@ namespace SjoelIt
 			fraction = newFraction;
 
 			Vector2		proposedCircleCenter = begin + newFraction * delta;
-			Vector2		proposedDiskCenter = mCenter - proposedCircleCenter;
+			Vector2		toCenter = mCenter - proposedCircleCenter;
 			// Contact point: from the mover's center, one mover radius toward this circle's
 			// center.
-			position = proposedCircleCenter + proposedDiskCenter * (radius / proposedDiskCenter.Length());
+			position = proposedCircleCenter + toCenter * (radius / toCenter.Length());
 
 			return true;
 		}
@@ -213,12 +213,12 @@ namespace SjoelIt
 
 			Vector2 velocity = this.mVelocity * delta_time;
 
-			// Determine the distance and normal of the
+			// Determine the fraction and contact point of the
 			// nearest collision.
-			Vector2		collisionNormal = new Vector2( 0.0f, 0.0f );
+			Vector2		contactPoint = new Vector2( 0.0f, 0.0f );
 			float		minFraction = 1.0f;
 			Disk		hitByDisk = null;
-			bool		hitWallOrPin = false;
+			bool		hasCollision = false;
 
 			foreach( LineSegment2D c in collision )
 			{
@@ -230,11 +230,9 @@ namespace SjoelIt
 				if( c.TestSweptCircleCollision( mPosition, velocity, Disk.cRadius * Disk.cRadius, ref newMinFraction, out position ) &&
 					Vector2.Dot( mPosition + newMinFraction * velocity - position, mVelocity ) < 0.0f )
 				{
-					// This holds the contact point, not a normal; the bounce code rebuilds the
-					// normal as mPosition minus this point.
-					collisionNormal = position;
+					contactPoint = position;
 					minFraction = newMinFraction;
-					hitWallOrPin = true;
+					hasCollision = true;
 				}
 			}
 
@@ -250,14 +248,14 @@ namespace SjoelIt
 				if ( d.Circle.TestSweptCircleCollision( mPosition, velocity, Disk.cRadius, ref newMinFraction, out position ) &&
 					Vector2.Dot( mPosition + newMinFraction * velocity - position, mVelocity ) < 0.0f )
 				{
-					collisionNormal = position;
+					contactPoint = position;
 					minFraction = newMinFraction;
 					hitByDisk = d;
-					hitWallOrPin = true;
+					hasCollision = true;
 				}
 			}
 
-			if( hitWallOrPin )
+			if( hasCollision )
 			{
 				mNeedCollisionSound = true;
 					
@@ -266,38 +264,38 @@ namespace SjoelIt
 
 				if( hitByDisk == null || !hitByDisk.mIsMovable )
 				{
-					Vector2		hitDir = mPosition - collisionNormal;
+					Vector2		hitDir = mPosition - contactPoint;
 					// Normal part of the velocity. Keeping the tangent and reversing the normal at
 					// half strength: (0,-2) into a horizontal wall leaves (0,1).
-					Vector2		velocityToNormal = Vector2.Dot( hitDir, mVelocity ) / hitDir.LengthSq() * hitDir;
-					Vector2		velocityParallelToNormal = mVelocity - velocityToNormal;
-					mVelocity = velocityParallelToNormal - cCollisionEpsilon * velocityToNormal;
+					Vector2		normalVelocity = Vector2.Dot( hitDir, mVelocity ) / hitDir.LengthSq() * hitDir;
+					Vector2		tangentVelocity = mVelocity - normalVelocity;
+					mVelocity = tangentVelocity - cCollisionEpsilon * normalVelocity;
 				}
 				else
 				{
-					Vector2 collisionNormal2 = mPosition - hitByDisk.mPosition;
+					Vector2 collisionNormal = mPosition - hitByDisk.mPosition;
 
 					// Only an approaching pair exchanges momentum; otherwise this disk bounces as
 					// off a fixed one.
-					if( Vector2.Dot( collisionNormal2, mVelocity - hitByDisk.mVelocity ) < 0.0f )
+					if( Vector2.Dot( collisionNormal, mVelocity - hitByDisk.mVelocity ) < 0.0f )
 					{
-						collisionNormal2.Normalize();
+						collisionNormal.Normalize();
 
 						Vector2		relativeDiskVelocity = (mVelocity - hitByDisk.mVelocity);
 
 						// Equal-mass impulse with restitution cCollisionEpsilon. Head-on, v (1,0)
 						// against a still disk: Vn 0.75, leaving (0.25,0) and (0.75,0), momentum
 						// kept.
-						float Vn = -(1.0f + cCollisionEpsilon ) * Vector2.Dot( relativeDiskVelocity, collisionNormal2 ) / 2.0f;
+						float Vn = -(1.0f + cCollisionEpsilon ) * Vector2.Dot( relativeDiskVelocity, collisionNormal ) / 2.0f;
 
-						mVelocity += Vn * collisionNormal2;
-						hitByDisk.mVelocity -= Vn * collisionNormal2;
+						mVelocity += Vn * collisionNormal;
+						hitByDisk.mVelocity -= Vn * collisionNormal;
 					}
 					else
 					{
-						Vector2		velocityToNormal = Vector2.Dot( collisionNormal2, mVelocity ) / collisionNormal2.LengthSq() * collisionNormal2;
-						Vector2		velocityParallelToNormal = mVelocity - velocityToNormal;
-						mVelocity = velocityParallelToNormal - cCollisionEpsilon * velocityToNormal;
+						Vector2		normalVelocity = Vector2.Dot( collisionNormal, mVelocity ) / collisionNormal.LengthSq() * collisionNormal;
+						Vector2		tangentVelocity = mVelocity - normalVelocity;
+						mVelocity = tangentVelocity - cCollisionEpsilon * normalVelocity;
 					}
 				}
 			}
