@@ -320,12 +320,12 @@ namespace SjoelIt
 			// Each disk clones the shared sounds so its 3D position and velocity are its own.
 			if( mCollideSound == null )
 			{
-				mCollideSound = (Microsoft.DirectX.DirectSound.SecondaryBuffer)sCollideSound.Clone( device );
+				mCollideSound = sCollideSound.Clone( device );
 				mCollideSound3D = new Microsoft.DirectX.DirectSound.Buffer3D( mCollideSound );
 				// Deferred 3D settings take effect only when the listener commits them.
 				mCollideSound3D.Deferred = true;
 
-				mSlideSound = (Microsoft.DirectX.DirectSound.SecondaryBuffer)sSlideSound.Clone( device );
+				mSlideSound = sSlideSound.Clone( device );
 				mSlideSound3D = new Microsoft.DirectX.DirectSound.Buffer3D( mSlideSound );
 				mSlideSound3D.Deferred = true;
 
@@ -480,11 +480,10 @@ namespace SjoelIt
 
 			Vector2 A2 = mTo - begin;
 
-			float a3 = a;
 			float b3 = 2*Vector2.Dot( delta, A2 );
 			float c3 = radius_sq - A2.LengthSq();
 
-			if( RootFinder.FindLowestRootInInterval( a3, b3, c3, fraction, out fraction2 ) )
+			if( RootFinder.FindLowestRootInInterval( a, b3, c3, fraction, out fraction2 ) )
 			{
 				result = true;
 				fraction = fraction2;

@@ -349,8 +349,8 @@ namespace SjoelIt
 		private DX.Vector2 MouseToWorldPosition(MouseEventArgs args, float height)
 		{
 			DX.Vector3 pos = new DX.Vector3(
-				(float)(args.X - ClientSize.Width / 2) / (float)(ClientSize.Width / 2),	// X = <-1.0, 1.0>
-				(float)(ClientSize.Height / 2 - args.Y) / (float)(ClientSize.Height / 2),	// Y = <-1.0, 1.0> (in reverse for some reason)
+				(float)(args.X - ClientSize.Width / 2) / (ClientSize.Width / 2),	// X = <-1.0, 1.0>
+				(float)(ClientSize.Height / 2 - args.Y) / (ClientSize.Height / 2),	// Y = <-1.0, 1.0> (in reverse for some reason)
 				1.0f
 			);
 			DX.Matrix m = mVDevice.Transform.View * mVDevice.Transform.Projection;
@@ -597,23 +597,23 @@ namespace SjoelIt
 		private DX.Vector3 CalculateRemainingDiskPosition(int disk)
 		{
 			return cRemainingDisksPosition
-				+ cRemainingDisksDeltaVertical * (float)(disk % cRemainingDisksStackSize)
-				+ cRemainingDisksDeltaHorizontal * (float)(disk / cRemainingDisksStackSize);
+				+ cRemainingDisksDeltaVertical * (disk % cRemainingDisksStackSize)
+				+ cRemainingDisksDeltaHorizontal * (disk / cRemainingDisksStackSize);
 		}
 		
 		private DX.Vector3 CalculateFoulDiskPosition(int disk)
 		{
 			return cFoulDisksPosition
-				+ cFoulDisksDeltaVertical * (float)(disk % cFoulDisksStackSize)
-				+ cFoulDisksDeltaHorizontal * (float)(disk / cFoulDisksStackSize);
+				+ cFoulDisksDeltaVertical * (disk % cFoulDisksStackSize)
+				+ cFoulDisksDeltaHorizontal * (disk / cFoulDisksStackSize);
 		}
 		
 		private DX.Vector3 CalculateScoredDiskPosition(int slot, int disk)
 		{
 			return cScoredDisksPosition[slot]
-				+ cScoredDisksDeltaVertical * (float)(disk % cScoredDisksStackSize)
-				+ cScoredDisksDeltaHorizontalRight * (float)((disk / cScoredDisksStackSize + 1) / 2)
-				+ cScoredDisksDeltaHorizontalLeft * (float)(disk / cScoredDisksStackSize / 2);
+				+ cScoredDisksDeltaVertical * (disk % cScoredDisksStackSize)
+				+ cScoredDisksDeltaHorizontalRight * ((disk / cScoredDisksStackSize + 1) / 2)
+				+ cScoredDisksDeltaHorizontalLeft * (disk / cScoredDisksStackSize / 2);
 		}
 
 		/// <summary>
@@ -943,7 +943,7 @@ namespace SjoelIt
 						break;
 					default:
 						break;
-					};
+					}
 				}
 			}
 		}
