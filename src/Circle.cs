@@ -7,7 +7,7 @@ namespace SjoelIt
 {
 	// ============================================================================
 
-	public partial class Circle
+	public class Circle
 	{
 		Vector2				mCenter;
 		float							mRadius;
@@ -389,7 +389,7 @@ namespace SjoelIt
 
 	// ============================================================================
 
-	public partial class LineSegment2D
+	public class LineSegment2D
 	{
 		public Vector2		mFrom;
 		public Vector2		mTo;
